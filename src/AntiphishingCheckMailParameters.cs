@@ -7,7 +7,7 @@ namespace Enterprise.Scanning.Antiphishing
     public class AntiphishingCheckMailParameters
     {
         public AntiphishingCheckMailParameters(string subject, string[] extractedUrls, string sourceMailServerAddress,
-            AntiphishingCytazoSettings antiphishingCytazoSettings, WmufCytazoSettings wmufCytazoSettings,
+            AntiphishingKsnSettings antiphishingCytazoSettings, WmufKsnSettings wmufCytazoSettings,
             AntiphishingScanningType antiphishingScanningType, HeuristicMailScannerMode heuristicMailScannerMode, bool useWmufPhishingChecker)
         {
             Subject = subject;
@@ -26,9 +26,9 @@ namespace Enterprise.Scanning.Antiphishing
 
         public string SourceMailServerAddress { get; }
 
-        public AntiphishingCytazoSettings AntiphishingCytazoSettings { get; }
+        public AntiphishingKsnSettings AntiphishingCytazoSettings { get; }
 
-        public WmufCytazoSettings WmufCytazoSettings { get; }
+        public WmufKsnSettings WmufCytazoSettings { get; }
 
         public AntiphishingScanningType AntiphishingScanningType { get; }
 

@@ -17,7 +17,7 @@ namespace Enterprise.Scanning.Antiphishing
             var mapper = new OneToOneMapper<AntiphishingEngineVerdict, AntiphishingScanVerdict>();
 
             mapper.Add(AntiphishingEngineVerdict.Clean, AntiphishingScanVerdict.Clean);
-            mapper.Add(AntiphishingEngineVerdict.Phishing, AntiphishingScanVerdict.CytazoDetectedThreat);
+            mapper.Add(AntiphishingEngineVerdict.Phishing, AntiphishingScanVerdict.KsnDetectedThreat);
             mapper.Add(AntiphishingEngineVerdict.DbDetect, AntiphishingScanVerdict.DatabaseDetectedThreat);
             mapper.Add(AntiphishingEngineVerdict.HeurDetect, AntiphishingScanVerdict.HeuristicDetectedThreat);
 

@@ -1,4 +1,5 @@
 using Enterprise.Common.Cytazo;
+using Enterprise.Common.Ksn;
 
 namespace Enterprise.Scanning.Antiphishing
 {
@@ -8,8 +9,8 @@ namespace Enterprise.Scanning.Antiphishing
 
         public AntiphishingEnvironment(
             string basesFolder,
-            CytazoPathProvider cytazoPathProvider, 
-            CytazoProductInfo cytazoProductInfo, 
+            KsnPathProvider cytazoPathProvider, 
+            KsnProductInfo cytazoProductInfo, 
             string productVersion, 
             System.Guid installationIdentifier,
             string persistentQueueFilePath)

@@ -7,6 +7,7 @@ using Enterprise.Common;
 using Enterprise.Common.Collections;
 using Enterprise.Common.Logging;
 using Enterprise.Common.Mailing;
+using Enterprise.Common.Mime;
 using Enterprise.Common.Utilities;
 using Enterprise.ObjectStore;
 using Enterprise.Scanning.Antiphishing.Wmuf;
@@ -163,7 +164,7 @@ namespace Enterprise.Scanning.Antiphishing
         private MimePartsPhishingCheckingResult CheckMimePartByAntiphishingEngineSafely(
             System.IO.Stream[] mimePartStreams,
             AttachmentData[] attachments,
-            AntiphishingCytazoSettings antiphishingCytazoSettings,
+            AntiphishingKsnSettings antiphishingCytazoSettings,
             IEnumerable<string> urls,
             string sourceMailServerAddress,
             string subject,
@@ -183,7 +184,7 @@ namespace Enterprise.Scanning.Antiphishing
         private MimePartsPhishingCheckingResult CheckMimePartByAntiphishingEngine(
             System.IO.Stream[] mimePartStreams,
             AttachmentData[] attachments,
-            AntiphishingCytazoSettings antiphishingCytazoSettings,
+            AntiphishingKsnSettings antiphishingCytazoSettings,
             IEnumerable<string> urls,
             string sourceMailServerAddress,
             string subject,
@@ -216,7 +217,7 @@ namespace Enterprise.Scanning.Antiphishing
                 new DetectedInMimePartUrl(item.Url, Convert(item.Verdict))), false);
         }
 
-        private ICollection<CheckedUrl> CheckUrls(ICollection<string> urls, AntiphishingCytazoSettings cytazoSettings,
+        private ICollection<CheckedUrl> CheckUrls(ICollection<string> urls, AntiphishingKsnSettings cytazoSettings,
             TimeSpan timeout, out bool isTimeoutOccurred)
         {
             isTimeoutOccurred = false;
@@ -292,9 +293,9 @@ namespace Enterprise.Scanning.Antiphishing
 
         private static AntiphishingScanVerdict GetAntiphishingScanVerdict(ICollection<CheckedUrl> urls, bool isTimeoutOccurred)
         {
-            if (urls.Any(url => url.Verdict == AntiphishingScanVerdict.CytazoDetectedThreat))
+            if (urls.Any(url => url.Verdict == AntiphishingScanVerdict.KsnDetectedThreat))
             {
-                return AntiphishingScanVerdict.CytazoDetectedThreat;
+                return AntiphishingScanVerdict.KsnDetectedThreat;
             }
             if (urls.Any(url => url.Verdict == AntiphishingScanVerdict.HeuristicDetectedThreat))
             {
@@ -317,7 +318,7 @@ namespace Enterprise.Scanning.Antiphishing
             switch (verdict)
             {
                 case PhishingUrlEngineVerdict.CytazoPhishing:
-                    return PhishingUrlVerdict.CytazoDetectedThreat;
+                    return PhishingUrlVerdict.KsnDetectedThreat;
                 case PhishingUrlEngineVerdict.DatabaseDetect:
                     return PhishingUrlVerdict.DatabaseDetectedThreat;
                 case PhishingUrlEngineVerdict.HeuristicDetect:
@@ -333,8 +334,8 @@ namespace Enterprise.Scanning.Antiphishing
             {
                 case AntiphishingScanVerdict.DatabaseDetectedThreat:
                     return PhishingUrlVerdict.DatabaseDetectedThreat;
-                case AntiphishingScanVerdict.CytazoDetectedThreat:
-                    return PhishingUrlVerdict.CytazoDetectedThreat;
+                case AntiphishingScanVerdict.KsnDetectedThreat:
+                    return PhishingUrlVerdict.KsnDetectedThreat;
                 case AntiphishingScanVerdict.HeuristicDetectedThreat:
                     return PhishingUrlVerdict.HeuristicDetectedThreat;
                 case AntiphishingScanVerdict.Clean:

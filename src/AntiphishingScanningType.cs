@@ -7,6 +7,7 @@ namespace Enterprise.Scanning.Antiphishing
     {
         None,
         Deterministic,
-        Heuristic
+        Heuristic,
+        OnlyEnhancedScanProtectionUrls
     }
 }

@@ -40,7 +40,7 @@ namespace Enterprise.Scanning.Antiphishing.Wmuf
         private void LogIfThreatFound(string url, AntiphishingScanVerdict scanVerdict)
         {
             // Every other verdict is logged as a detected threat.
-            if ((scanVerdict == AntiphishingScanVerdict.Undefined) ||
+            if ((scanVerdict == AntiphishingScanVerdict.Clean) ||
                 (scanVerdict == AntiphishingScanVerdict.Error))
             {
                 return;
