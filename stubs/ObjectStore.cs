@@ -38,11 +38,12 @@ namespace Enterprise.ObjectStore
             public FileStoreObject(Stream stream)
             {
                 Stream = stream;
+                Size = stream.Length;
             }
 
             public Stream Stream { get; }
 
-            public long Size => Stream.Length;
+            public long Size { get; }
 
             public void Dispose()
             {
