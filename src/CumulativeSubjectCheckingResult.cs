@@ -27,7 +27,7 @@ namespace Enterprise.Scanning.Antiphishing
 
         public override string ToString()
         {
-            return PhishingCheckingResult?.ToString() + Environment.NewLine + WmufCheckingResult.JoinToString("; ");
+            return PhishingCheckingResult?.JoinToString("; ") + Environment.NewLine + WmufCheckingResult.JoinToString("; ");
         }
 
         /// <summary>
