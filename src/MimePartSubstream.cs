@@ -84,10 +84,9 @@ namespace Enterprise.Scanning.Antiphishing
                     break;
 
                 case SeekOrigin.End:
-                    // Here offset is subtracted from the end, so a positive offset moves
-                    // backwards.
-                    _storeObject.Stream.Seek(_subStreamBeginOffset + _size - offset, SeekOrigin.Begin);
-                    Position = _size - offset;
+                    // Offset is added to the end, so a negative offset moves backwards.
+                    _storeObject.Stream.Seek(_subStreamBeginOffset + _size + offset, SeekOrigin.Begin);
+                    Position = _size + offset;
                     break;
 
                 default:
@@ -107,8 +106,8 @@ namespace Enterprise.Scanning.Antiphishing
             // since the last read.
             _storeObject.Stream.Seek(_subStreamBeginOffset + Position, SeekOrigin.Begin);
             // Reads are clamped to the substream end. Example: Length 100, Position 90, count 50
-            // gives 10 bytes.
-            var numberOfBytesToRead = (int) Math.Min(count, Length - Position);
+            // gives 10 bytes; a Position past the end gives 0.
+            var numberOfBytesToRead = (int) Math.Max(0, Math.Min(count, Length - Position));
             // A short read from the underlying stream is treated as a contract failure instead of
             // being returned as a partial count.
             Guard.CheckTrue(_storeObject.Stream.Read(buffer, offset, numberOfBytesToRead) == numberOfBytesToRead, "unexpected read result");

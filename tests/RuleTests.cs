@@ -161,6 +161,9 @@ namespace Enterprise.Scanning.Antiphishing.Tests
             using (var substream = new MimePartSubstream(_harness.Logger, _harness.Store, 2, 5, id))
             {
                 Assert.Equal("23456", substream.ConvertToString(AntiphishingScannerConstants.Encoding, true));
+                var tail = new byte[4];
+                Assert.Equal(3, substream.Seek(-2, SeekOrigin.End));
+                Assert.Equal("56", AntiphishingScannerConstants.Encoding.GetString(tail, 0, substream.Read(tail, 0, tail.Length)));
             }
 
             Assert.Throws<ContractViolationException>(() => new MimePartSubstream(_harness.Logger, _harness.Store, 8, 5, id));
