@@ -173,7 +173,7 @@ namespace Enterprise.Scanning.Antiphishing
         {
             return ExceptionHandling.CriticalExceptionSafeHandle(
                 () => CheckMimePartByAntiphishingEngine(mimePartStreams, attachments, antiphishingCytazoSettings, urls, sourceMailServerAddress, subject, countdownTimer, heuristicMailScannerMode),
-                (Exception exception) =>
+                exception =>
                 {
                     _urlCheckExceptionProcessor.LogExceptionAndFlushMemoryBuffer(urls.JoinToString("; "), exception);
 
@@ -235,9 +235,7 @@ namespace Enterprise.Scanning.Antiphishing
                         break;
                     }
 
-                    var checkedUrlVerdict =  _antiphishingUrlChecker.CheckUrlForPhishing(url, cytazoSettings);
-
-                    checkedUrlList.Add(new CheckedUrl(url, checkedUrlVerdict));
+                    checkedUrlList.Add(new CheckedUrl(url, _antiphishingUrlChecker.CheckUrlForPhishing(url, cytazoSettings)));
                 }
             }
 

@@ -29,7 +29,7 @@ namespace Enterprise.Scanning.Antiphishing
         {
             // The exception is handed to the processor before Error is returned, so every failed
             // URL is reported.
-            return ExceptionHandling.CriticalExceptionSafeHandle<AntiphishingScanVerdict>(() => CheckUrlIfItIsNormal(url, ksnSettings),
+            return ExceptionHandling.CriticalExceptionSafeHandle(() => CheckUrlIfItIsNormal(url, ksnSettings),
                 exception =>
                 {
                     _urlCheckExceptionProcessor.ProcessException(url, exception);
@@ -46,8 +46,7 @@ namespace Enterprise.Scanning.Antiphishing
                 _supportInformationLogger.Log("Url '" + url + "' is not well formed. It won't be checked by Antiphishing");
                 return AntiphishingScanVerdict.Clean;
             }
-            AntiphishingEngineVerdict verdict = _antiphishingUrlCheckerFacade.CheckUrl(url, ksnSettings);
-            return AntiphishingEngineVerdictExtensions.ToAntiphishingScanVerdict(verdict);
+            return _antiphishingUrlCheckerFacade.CheckUrl(url, ksnSettings).ToAntiphishingScanVerdict();
         }
     }
 }
