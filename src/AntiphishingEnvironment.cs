@@ -1,3 +1,4 @@
+using System;
 using Enterprise.Common.Cytazo;
 using Enterprise.Common.Ksn;
 
@@ -12,7 +13,7 @@ namespace Enterprise.Scanning.Antiphishing
             KsnPathProvider cytazoPathProvider, 
             KsnProductInfo cytazoProductInfo, 
             string productVersion, 
-            System.Guid installationIdentifier,
+            Guid installationIdentifier,
             string persistentQueueFilePath)
             : base(
                   cytazoPathProvider, 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Enterprise.Antiphishing.Interfaces;
@@ -93,7 +94,7 @@ namespace Enterprise.Scanning.Antiphishing
         }
 
         private CumulativeMimePartsCheckingResult CheckStreamedMailParts(
-            System.IO.Stream[] mimePartStreams,
+            Stream[] mimePartStreams,
             AttachmentData[] attachments,
             AntiphishingCheckMailParameters parameters,
             CountdownTimer countdownTimer)
@@ -133,7 +134,7 @@ namespace Enterprise.Scanning.Antiphishing
         }
 
         private static string[] ExtractUrlsFromMailParts(
-            System.IO.Stream[] mailParts)
+            Stream[] mailParts)
         {
             var stringContentsFromParts = mailParts.Select(mailPart =>
                 StreamExtensions.ConvertToString(mailPart, AntiphishingScannerConstants.Encoding, true)).ToArray();
@@ -155,14 +156,14 @@ namespace Enterprise.Scanning.Antiphishing
                 .ToDisposableCollection();
         }
 
-        private IDisposableCollection<System.IO.Stream> GetMailParts(IEnumerable<Guid> storedMailPartIds)
+        private IDisposableCollection<Stream> GetMailParts(IEnumerable<Guid> storedMailPartIds)
         {
             return storedMailPartIds.Select(storedMailPartId => _objectStore.OpenObject(storedMailPartId).Stream)
                 .ToDisposableCollection();
         }
 
         private MimePartsPhishingCheckingResult CheckMimePartByAntiphishingEngineSafely(
-            System.IO.Stream[] mimePartStreams,
+            Stream[] mimePartStreams,
             AttachmentData[] attachments,
             AntiphishingKsnSettings antiphishingCytazoSettings,
             IEnumerable<string> urls,
@@ -182,7 +183,7 @@ namespace Enterprise.Scanning.Antiphishing
         }
 
         private MimePartsPhishingCheckingResult CheckMimePartByAntiphishingEngine(
-            System.IO.Stream[] mimePartStreams,
+            Stream[] mimePartStreams,
             AttachmentData[] attachments,
             AntiphishingKsnSettings antiphishingCytazoSettings,
             IEnumerable<string> urls,

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Enterprise.AI.Interfaces;
 using Enterprise.Antiphishing.Interfaces;
 using Enterprise.Antiphishing.Interop;
@@ -11,6 +12,7 @@ using Enterprise.Common.Ksn;
 using Enterprise.Common.LiteContainer;
 using Enterprise.Common.Utilities;
 using Enterprise.Configuration;
+using Enterprise.Configuration.Subsets.Updates;
 using Enterprise.Containers;
 using Enterprise.Eka.Interfaces;
 
@@ -45,7 +47,7 @@ namespace Enterprise.Scanning.Antiphishing
 			var tempFoldersManager = RegisterSingleton(() => new TempFoldersManager(moduleCacheFolder(), commonOutprocServiceContainer.ComponentLogger(), commonOutprocServiceContainer.DelayedJobExecuter()));
 			// Resolved to a full path once, so later changes to the working directory do not move
 			// the bases folder.
-			AntiphishingBasesFolder = RegisterSingleton(() => System.IO.Path.GetFullPath(ksnBasesFolder()));
+			AntiphishingBasesFolder = RegisterSingleton(() => Path.GetFullPath(ksnBasesFolder()));
 			// 104857600 equals 100 * 1024 * 1024. Both limits are fixed here rather than read from
 			// configuration.
 			_objectsCache = RegisterSingleton<IObjectsCache>(() => new ObjectsCache(commonOutprocServiceContainer.DelayedJobExecuter(), commonOutprocServiceContainer.CurrentTimeProvider(), commonOutprocServiceContainer.ComponentLogger(), 104857600ul, 10000));
@@ -73,7 +75,7 @@ namespace Enterprise.Scanning.Antiphishing
 		/// </summary>
 		protected virtual IEkaEnvironment CreateKsnEnvironment()
 		{
-			return new AntiphishingEnvironment(AntiphishingBasesFolder(), _ksnPathProviderCreator(AntiphishingBasesFolder()), _ksnProductInfo, _productVersionForKsn, _commonOutprocServiceContainer.ConfigurationManager().Load<Enterprise.Configuration.Subsets.Updates.IInstallationIdentitySubset>().InstallationIdentifier, System.IO.Path.Combine(_persistentQueueFolder(), "antiphishing_pq.db"));
+			return new AntiphishingEnvironment(AntiphishingBasesFolder(), _ksnPathProviderCreator(AntiphishingBasesFolder()), _ksnProductInfo, _productVersionForKsn, _commonOutprocServiceContainer.ConfigurationManager().Load<IInstallationIdentitySubset>().InstallationIdentifier, Path.Combine(_persistentQueueFolder(), "antiphishing_pq.db"));
 		}
 
 		private IEkaTracer CreateEkaTracer()
@@ -95,7 +97,7 @@ namespace Enterprise.Scanning.Antiphishing
 		{
 			// The settings and storage files sit in the product folder, while module cache and
 			// bases come from the other two paths.
-			return new InfrastructureConfigHolder(productFolder, System.IO.Path.Combine(productFolder, "antiphishing_settings.kvdb"), System.IO.Path.Combine(productFolder, "antiphishing_storage.kvdb"), new[] {"instrumental.esm", "app_core.esm", "ksn.esm", "cf_config.esm", "crypto_pdk.esm"}, true) { InfrastructureConfig = { ModuleCacheFolder = moduleCacheFolder, BasesFolder = basesFolder } };
+			return new InfrastructureConfigHolder(productFolder, Path.Combine(productFolder, "antiphishing_settings.kvdb"), Path.Combine(productFolder, "antiphishing_storage.kvdb"), new[] {"instrumental.esm", "app_core.esm", "ksn.esm", "cf_config.esm", "crypto_pdk.esm"}, true) { InfrastructureConfig = { ModuleCacheFolder = moduleCacheFolder, BasesFolder = basesFolder } };
 		}
 	}
 }
