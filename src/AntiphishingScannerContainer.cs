@@ -59,10 +59,10 @@ namespace Enterprise.Scanning.Antiphishing
 			// reputation-network state handler, so the first call to InfrastructureFacade can be
 			// costly.
 			InfrastructureFacade = RegisterSingleton(() => CreateAntiphishingInfrastructure(ksnStateChangeNotifier));
-			var rawUrlNormalized = RegisterSingleton(() => new UrlNormalizer(InfrastructureFacade()));
+			var rawUrlNormalizer = RegisterSingleton(() => new UrlNormalizer(InfrastructureFacade()));
 			// Wrapped so callers see a Func<IUrlNormalizer> while the singleton keeps its concrete
 			// type.
-			UrlNormalizer = () => rawUrlNormalized();
+			UrlNormalizer = () => rawUrlNormalizer();
 		}
 
 		public Func<AntiphishingInfrastructure> InfrastructureFacade { get; }

@@ -35,11 +35,11 @@ namespace Enterprise.Scanning.Antiphishing
             return GetAttachmentStreamsFromStoreInternal(attachmentsToRead, storeObjectIdForMimePartsBodies).ToDisposableCollection();
         }
 
-        private IEnumerable<DisposableAttachmentData> GetAttachmentStreamsFromStoreInternal(StoredAttachmentMimePartModel[] mimePartsToRead, Guid storeObjectIdForMimePartsBodies)
+        private IEnumerable<DisposableAttachmentData> GetAttachmentStreamsFromStoreInternal(StoredAttachmentMimePartModel[] attachmentsToRead, Guid storeObjectIdForMimePartsBodies)
         {
             // One attachment wrapper per model, in input order. An empty array yields an empty
             // collection, and a null array throws on enumeration.
-            foreach (var mimePart in mimePartsToRead)
+            foreach (var mimePart in attachmentsToRead)
             {
                 yield return new DisposableAttachmentData(
                     new AttachmentData(mimePart.AttachmentName, mimePart.ContentType, new MimePartSubstream(_logger, _objectStore, mimePart.OffsetInStore, mimePart.SizeInStore, storeObjectIdForMimePartsBodies)));
